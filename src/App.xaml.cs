@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SelsaRix;
+
+public partial class App : Application
+{
+}
